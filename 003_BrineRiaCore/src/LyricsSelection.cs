@@ -206,7 +206,7 @@ public static class LyricsSelection
         var parts = text.Split(" - ", StringSplitOptions.None);
         // Only a line split by exactly one " - " counts. The title after it must share the
         // candidate's base title.
-        if (parts.Length != 2 || TrackMatcher.ParseTitle(parts[1]).Base != TrackMatcher.ParseTitle(candidate.Title).Base) return false;
+        if (parts.Length != 2 || TrackMatcher.ParseTitle(parts[1]).Title != TrackMatcher.ParseTitle(candidate.Title).Title) return false;
         var lyricArtists = TrackMatcher.ArtistGroup(parts[0]);
         var candidateArtists = TrackMatcher.ArtistGroup(candidate.Artist);
         return lyricArtists.Count > 0 && candidateArtists.Count > 0 && !lyricArtists.Overlaps(candidateArtists);
@@ -238,7 +238,7 @@ public static class LyricsSelection
         // Collaborators named in the title are folded into the artist set before comparison.
         var leftArtists = TrackMatcher.ArtistGroup(a.Artist + "," + string.Join(',', TrackMatcher.Collaborators(a.Title)));
         var rightArtists = TrackMatcher.ArtistGroup(b.Artist + "," + string.Join(',', TrackMatcher.Collaborators(b.Title)));
-        return left.Base.Length > 0 && left.Base == right.Base && left.Variants.SetEquals(right.Variants)
+        return left.Title.Length > 0 && left.Title == right.Title && left.Versions.SetEquals(right.Versions)
             && leftArtists.Count > 0 && leftArtists.SetEquals(rightArtists);
     }
 
@@ -414,13 +414,13 @@ public static class LyricsSelection
     static double? VideoAudioConsensus(IReadOnlyList<LyricsCandidate> valid, IReadOnlyList<LyricsCandidate> original, Track track, bool preferShorter = false)
     {
         if (!track.IsMusicVideo || track.Platform != "youtube" || !string.IsNullOrEmpty(track.NativeId) || !string.IsNullOrEmpty(track.Isrc)
-            || original.Any(c => c.Evidence == LyricsEvidence.Instrumental) || TrackMatcher.ParseTitle(track.Title + " " + track.Album).Variants.Count != 0) return null;
+            || original.Any(c => c.Evidence == LyricsEvidence.Instrumental) || TrackMatcher.ParseTitle(track.Title + " " + track.Album).Versions.Count != 0) return null;
         var audio = valid.Where(candidate =>
         {
             var overhang = track.Duration - candidate.Duration;
             return candidate.Evidence == LyricsEvidence.External && !string.IsNullOrWhiteSpace(candidate.Platform) && !string.IsNullOrWhiteSpace(candidate.Id)
                 && ((Math.Abs(overhang) <= 5) || (overhang >= 8 && overhang <= 22))
-                && TrackMatcher.ParseTitle(candidate.Title + " " + candidate.Album).Variants.Count == 0
+                && TrackMatcher.ParseTitle(candidate.Title + " " + candidate.Album).Versions.Count == 0
                 && Anchors(candidate) is { Count: >= 8 } anchors && anchors[^1].Start <= candidate.Duration + 4
                 && anchors[^1].Start - anchors[0].Start >= candidate.Duration * 0.45;
         }).ToArray();
@@ -716,7 +716,7 @@ public static class LyricsSelection
         var left = TrackMatcher.ParseTitle(a.Title);
         var right = TrackMatcher.ParseTitle(b.Title);
         var leftArtists = TrackMatcher.ArtistGroup(a.Artist + "," + string.Join(',', TrackMatcher.Collaborators(a.Title)));
-        return left.Base == right.Base && left.Variants.SetEquals(right.Variants)
+        return left.Title == right.Title && left.Versions.SetEquals(right.Versions)
             && leftArtists.Count > 0 && leftArtists.SetEquals(TrackMatcher.ArtistGroup(b.Artist + "," + string.Join(',', TrackMatcher.Collaborators(b.Title))))
             && a.Duration > 0 && b.Duration > 0 && Math.Abs(a.Duration - b.Duration) <= 3 && TimelinesAgree(a, b) && Disagreement(a, b) is null;
     }
