@@ -15,7 +15,7 @@ public abstract class HttpLyricsSource(HttpClient client) : ILyricsSource
     protected async Task<JsonNode?> JsonAsync(string url, CancellationToken ct, HttpContent? content = null, string? referer = null, string? userAgent = null, Action<HttpStatusCode, int>? observe = null)
     {
         using var request = new HttpRequestMessage(content == null ? HttpMethod.Get : HttpMethod.Post, url) { Content = content };
-        request.Headers.UserAgent.ParseAdd(userAgent ?? "BrineRia/0.9.0 (Windows)");
+        request.Headers.TryAddWithoutValidation("User-Agent", userAgent ?? "BrineRia/0.9.0 (Windows)");
         if (referer != null) request.Headers.Referrer = new Uri(referer);
         // Reading headers first stops HttpClient from buffering the body, so the size cap applies
         // during the read loop.
@@ -72,6 +72,23 @@ public abstract class HttpLyricsSource(HttpClient client) : ILyricsSource
         var sameAlbum = trusted.Where(c => TrackMatcher.AlbumMatches(c.Album, track) && Math.Abs(c.Duration - track.Duration) <= 2).ToArray();
         var ranked = TrackMatcher.CollapseRecordingDuplicates(track, sameAlbum.Length != 0 ? sameAlbum : trusted);
         return ranked is [var winner, var runner, ..] && winner.MatcherScore - runner.MatcherScore < 6 ? [] : ranked;
+    }
+
+    /// <summary>
+    /// Parses LRC after rewriting "[mm:ss:xx]" stamps to "[mm:ss.xx]", the form LyricParser reads.
+    /// </summary>
+    protected static LyricDocument Lrc(string text) =>
+        LyricParser.Parse(System.Text.RegularExpressions.Regex.Replace(text, @"\[(\d{1,3}):(\d{2}):(\d{1,3})\]", "[$1:$2.$3]"));
+
+    /// <summary>
+    /// Gives each line the translation whose LRC line starts at the same time (within 50 ms).
+    /// </summary>
+    protected static LyricDocument Translated(LyricDocument doc, string? translationLrc)
+    {
+        if (string.IsNullOrWhiteSpace(translationLrc)) return doc;
+        var translations = Lrc(translationLrc).Lines.Where(l => !string.IsNullOrWhiteSpace(l.Text)).ToArray();
+        return doc with { Lines = doc.Lines.Select(line => translations.FirstOrDefault(t => Math.Abs(t.Start - line.Start) <= 0.05) is { } t
+            ? line with { Translation = t.Text } : line).ToArray() };
     }
 
     protected LyricsCandidate Candidate(Track track, string platform, string id, string title, string artist, string? album, double duration, LyricDocument doc) =>
