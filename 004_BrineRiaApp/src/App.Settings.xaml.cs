@@ -20,7 +20,8 @@ public enum AppearanceStylePreset
     SunsetGlow,
     SakuraMist,
     ObsidianGold,
-    MintSoda
+    MintSoda,
+    Custom
 }
 
 public enum CapsuleBackgroundPreset

@@ -36,9 +36,9 @@ public sealed class AppSettings
 
     public double CapsuleBackgroundOpacity { get; set; } = 0.82;
 
-    public PlayerStopBehavior StopBehavior { get; set; } = PlayerStopBehavior.Pause;
+    public PlayerStopBehavior StopBehavior { get; set; } = PlayerStopBehavior.Keep;
 
-    public MissingLyricsAnimationStyle MissingLyricsStyle { get; set; } = MissingLyricsAnimationStyle.LightFlow;
+    public MissingLyricsAnimationStyle MissingLyricsStyle { get; set; } = MissingLyricsAnimationStyle.VinylSeek;
 
     public string PlayerSelection { get; set; } = "auto";
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
+using BrineRia.App.Overlays;
 
 namespace BrineRia.App;
 
@@ -20,8 +21,8 @@ internal static class Win32DesktopInterop
     private static readonly uint[] CustomColors = new uint[16];
 
     internal sealed record Monitor(
-        NativeMethods.Rect Bounds,
-        NativeMethods.Rect WorkArea,
+        NativeWindowRect Bounds,
+        NativeWindowRect WorkArea,
         string DeviceName,
         bool IsPrimary);
 
@@ -57,7 +58,7 @@ internal static class Win32DesktopInterop
     {
         // Nearest means off-screen points still map to a monitor instead of failing.
         return ReadMonitor(NativeMethods.MonitorFromPoint(
-            new NativeMethods.Point(x, y),
+            new NativePoint(x, y),
             MonitorDefaultToNearest));
     }
 

@@ -851,7 +851,7 @@ public partial class FloatingLyricsWindow : Window
             dpi = 1;
         }
 
-        NativeMethods.Rect r = monitor.WorkArea;
+        NativeWindowRect r = monitor.WorkArea;
         return new Rect(r.Left / dpi, r.Top / dpi, r.Width / dpi, r.Height / dpi);
     }
 
@@ -872,7 +872,7 @@ public partial class FloatingLyricsWindow : Window
             };
         }
 
-        NativeMethods.Rect r = monitor.WorkArea;
+        NativeWindowRect r = monitor.WorkArea;
         return new NativeWindowRect
         {
             Left = r.Left,

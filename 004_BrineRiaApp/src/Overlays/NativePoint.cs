@@ -10,4 +10,10 @@ public struct NativePoint
 {
     public int X;
     public int Y;
+
+    public NativePoint(int x, int y)
+    {
+        X = x;
+        Y = y;
+    }
 }

@@ -12,4 +12,7 @@ public struct NativeWindowRect
     public int Top;
     public int Right;
     public int Bottom;
+
+    public readonly int Width => Right - Left;
+    public readonly int Height => Bottom - Top;
 }
