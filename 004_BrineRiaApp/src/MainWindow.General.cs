@@ -91,10 +91,12 @@ public sealed partial class MainWindow
         updates = new UpdateService(http!, () => _ = analytics.CaptureAsync("update_checked"));
         trayIcon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = "BrineRia", Visible = true };
         var menu = new System.Windows.Forms.ContextMenuStrip();
-        menu.Items.Add(T("打开 BrineRia", "Open BrineRia"), null, (_, _) => Dispatcher.Invoke(() => ShowMain()));
-        menu.Items.Add(T("退出", "Exit"), null, (_, _) => Dispatcher.Invoke(ExitApp));
+        var open = menu.Items.Add("", null, (_, _) => ShowMain());
+        var exit = menu.Items.Add("", null, (_, _) => ExitApp());
+        Localize(text => open.Text = text, "打开 BrineRia", "Open BrineRia");
+        Localize(text => exit.Text = text, "退出", "Exit");
         trayIcon.ContextMenuStrip = menu;
-        trayIcon.DoubleClick += (_, _) => Dispatcher.Invoke(() => ShowMain());
+        trayIcon.DoubleClick += (_, _) => ShowMain();
 
         heartbeatTimer.Tick += (_, _) => _ = analytics.CaptureAsync("app_active_heartbeat");
         heartbeatTimer.Start();
@@ -123,8 +125,9 @@ public sealed partial class MainWindow
 
             latestRelease = latest;
             var alert = new StackPanel();
-            alert.Children.Add(Label(T($"新版本 {latest.TagName} 可用", $"Version {latest.TagName} is available"), 12.5, "AccentBrush", FontWeights.SemiBold));
-            var open = new Button { Content = T("前往下载", "Download"), Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
+            alert.Children.Add(Label($"新版本 {latest.TagName} 可用", $"Version {latest.TagName} is available", 12.5, "AccentBrush", FontWeights.SemiBold));
+            var open = new Button { Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
+            Localize(text => open.Content = text, "前往下载", "Download");
             open.Click += (_, _) => AnnouncementWindow.OpenUrl(latest.DownloadUrl ?? latest.HtmlUrl);
             alert.Children.Add(open);
             updateAlert.Child = alert;

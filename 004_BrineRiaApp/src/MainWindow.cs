@@ -249,33 +249,21 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// With close-to-tray on, closing hides the window to the tray icon; otherwise it exits.
+    /// With close-to-tray on, closing hides the window to the tray icon; otherwise, and on the
+    /// tray's exit, the program ends: the hotkey is released and the services and overlays are
+    /// disposed before the shutdown.
     /// </summary>
     private void OnClosing(object? sender, CancelEventArgs e)
     {
-        if (auditMode || exiting)
-        {
-            CloseOverlays();
-            return;
-        }
-
-        if (settings.MinimizeToTrayOnClose && trayIcon is not null)
+        if (!auditMode && !exiting && settings.MinimizeToTrayOnClose && trayIcon is not null)
         {
             e.Cancel = true;
             Hide();
             return;
         }
 
-        e.Cancel = true;
-        ExitApp();
-    }
-
-    /// <summary>Ends the program: releases the hotkey, disposes the services and overlays, and shuts down.</summary>
-    private void ExitApp()
-    {
         exiting = true;
         frameTimer.Stop();
-        taskbarTimer.Stop();
         heartbeatTimer.Stop();
         lookupCts?.Cancel();
         if (hwndSource is not null)
@@ -285,6 +273,11 @@ public sealed partial class MainWindow : Window
         }
         smtc?.Dispose();
         CloseOverlays();
+        if (auditMode)
+        {
+            return;
+        }
+
         analytics.Dispose();
         http?.Dispose();
         if (trayIcon is not null)
@@ -292,8 +285,15 @@ public sealed partial class MainWindow : Window
             trayIcon.Visible = false;
             trayIcon.Dispose();
         }
+        // Shutting down from inside Closing is deferred until the window has closed.
+        Dispatcher.BeginInvoke(() => Application.Current.Shutdown());
+    }
+
+    /// <summary>Ends the program from the tray menu.</summary>
+    private void ExitApp()
+    {
+        exiting = true;
         Close();
-        Application.Current.Shutdown();
     }
 
     private static TextBlock Label(string text, double size, string brushKey = "TextPrimaryBrush", FontWeight? weight = null)
