@@ -56,7 +56,7 @@ public sealed partial class MainWindow
         colours.Children.Add(lyricPreview);
 
         var sizes = SectionBody(Section("字号、速度与透明度", "Size, speed and opacity", body));
-        sizes.Children.Add(SyncedSlider(SliderRow("字号", "Font size", 12, 40, 1, () => settings.FontSize, v => { settings.FontSize = v; ApplyColours(); }, "0", out var fontSlider), fontSlider, () => settings.FontSize));
+        sizes.Children.Add(SyncedSlider(SliderRow("字号", "Font size", 12, 40, 1, () => settings.FontSize, v => { settings.FontSize = Math.Round(v); ApplyColours(); }, "0", out var fontSlider), fontSlider, () => settings.FontSize));
         sizes.Children.Add(SyncedSlider(SliderRow("动画速度", "Animation speed", 0.5, 2, 0.1, () => settings.AnimationSpeed, v => { settings.AnimationSpeed = Math.Round(v, 1); SaveSettings(); }, "0.0×", out var speedSlider), speedSlider, () => settings.AnimationSpeed));
         sizes.Children.Add(SyncedSlider(SliderRow("歌词不透明度", "Lyric opacity", 0.3, 1, 0.05, () => settings.LyricOpacity, v => { settings.LyricOpacity = Math.Round(v, 2); ApplyColours(); }, "0%", out var opacitySlider), opacitySlider, () => settings.LyricOpacity));
 
@@ -95,6 +95,7 @@ public sealed partial class MainWindow
         missingPreview.Margin = new Thickness(0, 4, 0, 8);
         missing.Children.Add(missingPreview);
         RefreshAppearancePreview();
+        SyncAppearanceControls();
         return page;
     }
 

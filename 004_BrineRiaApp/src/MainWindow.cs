@@ -344,7 +344,7 @@ public sealed partial class MainWindow : Window
         valueText.VerticalAlignment = VerticalAlignment.Center;
         DockPanel.SetDock(caption, Dock.Left);
         DockPanel.SetDock(valueText, Dock.Right);
-        var control = new Slider { Minimum = min, Maximum = max, SmallChange = step, LargeChange = step * 5, TickFrequency = step, IsSnapToTickEnabled = true, Value = read(), VerticalAlignment = VerticalAlignment.Center };
+        var control = new Slider { Minimum = min, Maximum = max, SmallChange = step, LargeChange = step * 5, Value = read(), VerticalAlignment = VerticalAlignment.Center };
         var lastCue = DateTime.MinValue;
         control.ValueChanged += (_, args) =>
         {
