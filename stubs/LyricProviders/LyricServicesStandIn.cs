@@ -38,8 +38,11 @@ public sealed class LyricServicesStandIn(IReadOnlyList<StandInSong>? songs = nul
             _ => "",
         };
         var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
-        if (request.Content is FormUrlEncodedContent form)
-            foreach (var (key, value) in System.Web.HttpUtility.ParseQueryString(await form.ReadAsStringAsync(ct)) is var f ? f.AllKeys.Select(k => (k!, f[k]!)) : []) query[key] = value;
+        if (request.Content is FormUrlEncodedContent content)
+        {
+            var form = System.Web.HttpUtility.ParseQueryString(await content.ReadAsStringAsync(ct));
+            foreach (var key in form.AllKeys) query[key] = form[key];
+        }
         lock (gate)
         {
             Requests.Add($"{service} {uri.AbsolutePath}{uri.Query}");
