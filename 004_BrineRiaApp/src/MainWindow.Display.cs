@@ -185,8 +185,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        var stopped = current is null || !current.Playing;
-        var hidden = overlayHiddenByUser || (stopped && settings.StopBehavior == PlayerStopBehavior.Hide);
+        var hidden = OverlayHidden;
         if (!hidden && settings.DisplayMode == LyricsDisplayMode.Taskbar)
         {
             floatingOverlay.Hide();
@@ -210,13 +209,15 @@ public sealed partial class MainWindow
         }
     }
 
+    /// <summary>Hidden by its own hide button, or by the Hide stop behaviour while nothing plays.</summary>
+    private bool OverlayHidden => overlayHiddenByUser
+        || ((current is null || !current.Playing) && settings.StopBehavior == PlayerStopBehavior.Hide);
+
     /// <summary>Re-evaluates only whether the overlay shows, when playing state or stop behaviour change.</summary>
     private void UpdateOverlayVisibility()
     {
         var overlay = settings.DisplayMode == LyricsDisplayMode.Taskbar ? (Window?)taskbarOverlay : floatingOverlay;
-        var stopped = current is null || !current.Playing;
-        var hidden = overlayHiddenByUser || (stopped && settings.StopBehavior == PlayerStopBehavior.Hide);
-        if (overlay is not null && overlay.IsVisible == hidden)
+        if (overlay is not null && overlay.IsVisible == OverlayHidden)
         {
             ShowOverlay();
         }
