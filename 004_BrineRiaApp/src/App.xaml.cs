@@ -71,6 +71,10 @@ public partial class App : Application
         return id;
     }
 
+    /// <summary>
+    /// Writes the crash as a pending record. It carries the saved anonymous id only while usage
+    /// events are on; no id is made for it, and without one the record has none.
+    /// </summary>
     private void RecordCrash(Exception? exception, string kind)
     {
         if (exception is null)
@@ -78,7 +82,8 @@ public partial class App : Application
             return;
         }
 
+        var id = settings!.AnonymousAnalyticsEnabled && settings.AnonymousAnalyticsId is { } saved ? "win_" + saved : "";
         CrashReporter.WritePendingCrash(PendingCrashPath, CrashReporter.BuildPayload(exception, kind, UpdateService.CurrentVersion,
-            Environment.OSVersion.VersionString, RuntimeInformation.ProcessArchitecture.ToString(), "win_" + AnonymousId()));
+            Environment.OSVersion.VersionString, RuntimeInformation.ProcessArchitecture.ToString(), id));
     }
 }

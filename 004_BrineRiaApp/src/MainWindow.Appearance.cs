@@ -65,6 +65,12 @@ public sealed partial class MainWindow
         {
             settings.BackgroundCapsuleEnabled = value;
             settings.StylePreset = AppearanceStylePreset.Custom;
+            // The overlays draw no capsule for the Transparent preset, so turning it on takes SoftGray.
+            if (value && settings.CapsulePreset == CapsuleBackgroundPreset.Transparent)
+            {
+                settings.CapsulePreset = CapsuleBackgroundPreset.SoftGray;
+                settings.CapsuleBackgroundOpacity = AppSettings.GetCapsulePresetDefaults(CapsuleBackgroundPreset.SoftGray).Opacity;
+            }
             ApplyColours();
         }), () => settings.BackgroundCapsuleEnabled));
         capsule.Children.Add(Synced(ChoiceRow("胶囊底色", "Capsule colour", new[]
@@ -81,7 +87,7 @@ public sealed partial class MainWindow
                 SetCapsulePreset(CapsuleBackgroundPreset.Custom);
             }
         }));
-        capsule.Children.Add(SyncedSlider(SliderRow("胶囊不透明度", "Capsule opacity", 0.3, 1, 0.05, () => settings.CapsuleBackgroundOpacity, v => { settings.CapsuleBackgroundOpacity = Math.Round(v, 2); ApplyColours(); }, "0%", out var capsuleSlider), capsuleSlider, () => settings.CapsuleBackgroundOpacity));
+        capsule.Children.Add(SyncedSlider(SliderRow("胶囊不透明度", "Capsule opacity", 0.3, 1, 0.05, () => settings.CapsuleBackgroundOpacity, v => { settings.CapsuleBackgroundOpacity = Math.Round(v, 2); settings.StylePreset = AppearanceStylePreset.Custom; ApplyColours(); }, "0%", out var capsuleSlider), capsuleSlider, () => settings.CapsuleBackgroundOpacity));
 
         var missing = SectionBody(Section("无歌词动画", "Missing-lyrics animation", body));
         var styles = Enum.GetValues<MissingLyricsAnimationStyle>().Select(s => (s, MissingLyricsArtControl.GetDisplayName(s, false), MissingLyricsArtControl.GetDisplayName(s, true)));
@@ -115,13 +121,12 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Applies the colour settings everywhere (theme accents, rows, previews, overlays), saves
-    /// them and brings the page's controls in line.
+    /// Applies the colour settings everywhere (rows, previews, overlays), saves them and brings
+    /// the page's controls in line.
     /// </summary>
     private void ApplyColours()
     {
         SaveSettings();
-        ThemeManager.ApplyAppTheme(settings.ThemeMode, settings);
         ApplyRowStates(animate: false);
         RefreshAppearancePreview();
         RefreshPreviewCards();

@@ -24,6 +24,7 @@ public sealed partial class MainWindow
     private FloatingLyricsWindow? floatingOverlay;
     private CheckBox? lockToggle;
     private CheckBox? verticalToggle;
+    private ComboBox? screenCombo;
     /// <summary>Set by the overlay's hide button; choosing a mode shows the overlay again.</summary>
     private bool overlayHiddenByUser;
 
@@ -54,10 +55,13 @@ public sealed partial class MainWindow
         }
         where.Children.Add(ChoiceRow("显示器", "Screen", screens, () => settings.DisplayScreen, value =>
         {
+            // Another screen: the overlay takes that screen's default place.
             settings.DisplayScreen = value;
+            settings.FloatingLeft = null;
+            settings.FloatingTop = null;
             SaveSettings();
             ShowOverlay();
-        }, out _));
+        }, out screenCombo));
 
         var players = new List<(string, string, string)> { ("auto", "自动（主流播放器）", "Auto (main players)"), ("all", "全部会话", "All sessions") };
         players.AddRange(PlayerCatalog.Players.Select(p => (p.Id, $"{p.Group} · {p.Label}", $"{p.Label} · {p.Id}")));
@@ -73,7 +77,7 @@ public sealed partial class MainWindow
         {
             settings.FloatingDoubleLine = value;
             SaveSettings();
-            ApplyOverlayAppearance();
+            ApplyOverlayAppearance(reconfigure: true);
         }));
         verticalToggle = Toggle("竖排（自由悬浮）", "Vertical layout (free float)", settings.FloatingVerticalLayout, SetVerticalLayout);
         lyricsSection.Children.Add(verticalToggle);
@@ -142,7 +146,7 @@ public sealed partial class MainWindow
     private void CreateOverlays()
     {
         taskbarOverlay = new TaskbarLyricsWindow();
-        floatingOverlay = new FloatingLyricsWindow();
+        floatingOverlay = new FloatingLyricsWindow { Topmost = true };
         taskbarOverlay.OpenMainRequested += () => ShowMain();
         floatingOverlay.OpenMainRequested += () => ShowMain();
         floatingOverlay.OpenSettingsRequested += () => ShowMain("Display");
@@ -163,8 +167,18 @@ public sealed partial class MainWindow
         };
         floatingOverlay.PositionCommitted += (left, top) =>
         {
+            // A drag may end on another monitor: the one under the window's centre becomes the screen.
             settings.FloatingLeft = left;
             settings.FloatingTop = top;
+            if (WindowClickThroughHelper.GetWindowRect(floatingOverlay.WindowHandle, out var rect)
+                && Win32DesktopInterop.GetMonitorAtPoint((rect.Left + rect.Right) / 2, (rect.Top + rect.Bottom) / 2) is { } monitor)
+            {
+                settings.DisplayScreen = monitor.DeviceName;
+                if (screenCombo is not null)
+                {
+                    Select(screenCombo, settings.DisplayScreen);
+                }
+            }
             SaveSettings();
         };
         taskbarOverlay.IsVisibleChanged += (_, _) => UpdateFrameTimer();
@@ -235,11 +249,15 @@ public sealed partial class MainWindow
         }
     }
 
-    /// <summary>Language and appearance settings reach both overlays.</summary>
-    private void ApplyOverlayAppearance()
+    /// <summary>
+    /// Language and appearance settings reach both overlays. Only a change of the overlay's
+    /// geometry or lock (reconfigure) configures and places the visible floating overlay again,
+    /// which also closes its toolbar.
+    /// </summary>
+    private void ApplyOverlayAppearance(bool reconfigure = false)
     {
         taskbarOverlay?.UpdateAppearance(settings);
-        if (floatingOverlay is { IsVisible: true })
+        if (reconfigure && floatingOverlay is { IsVisible: true })
         {
             floatingOverlay.ConfigureMode(settings.DisplayMode, settings);
         }
@@ -257,7 +275,7 @@ public sealed partial class MainWindow
         taskbarOverlay?.SetLocked(locked);
         floatingOverlay?.SetLocked(locked);
         // ConfigureMode re-reads OverlayLocked and applies the click-through style and lock icon.
-        ApplyOverlayAppearance();
+        ApplyOverlayAppearance(reconfigure: true);
         if (lockToggle is not null)
         {
             lockToggle.IsChecked = locked;
@@ -274,7 +292,7 @@ public sealed partial class MainWindow
     {
         settings.FloatingVerticalLayout = vertical;
         SaveSettings();
-        ApplyOverlayAppearance();
+        ApplyOverlayAppearance(reconfigure: true);
         if (verticalToggle is not null)
         {
             verticalToggle.IsChecked = vertical;

@@ -44,6 +44,7 @@ public sealed partial class MainWindow
         {
             settings.AutoUpdateEnabled = value;
             SaveSettings();
+            CheckForUpdateIfDue();
         }));
         var buttons = new WrapPanel();
         buttons.Children.Add(ActionButton("查看公告", "Announcement", OpenAnnouncement));
@@ -98,14 +99,27 @@ public sealed partial class MainWindow
         trayIcon.ContextMenuStrip = menu;
         trayIcon.DoubleClick += (_, _) => ShowMain();
 
-        heartbeatTimer.Tick += (_, _) => _ = analytics.CaptureAsync("app_active_heartbeat");
+        heartbeatTimer.Tick += (_, _) =>
+        {
+            _ = analytics.CaptureAsync("app_active_heartbeat");
+            CheckForUpdateIfDue();
+        };
         heartbeatTimer.Start();
 
         if (DefaultPlayerLauncher.TryLaunch(settings.DefaultLaunchPlayer, out var launched, settings.EnglishLanguage))
         {
             statusText.Text = T($"已启动 {launched}", $"Launched {launched}");
         }
-        if (settings.AutoUpdateEnabled)
+        CheckForUpdateIfDue();
+    }
+
+    /// <summary>
+    /// While automatic checks are on, checks again until a newer release has been found: at start,
+    /// when the switch is turned on, and on every hourly heartbeat.
+    /// </summary>
+    private void CheckForUpdateIfDue()
+    {
+        if (settings.AutoUpdateEnabled && latestRelease is null && updates is not null)
         {
             _ = CheckForUpdateAsync();
         }

@@ -183,6 +183,7 @@ public sealed partial class MainWindow
             lyricList.Children.Add(row);
         }
         activeIndex = -1;
+        ApplyRowStates(animate: false);
         lyricScroll.ScrollToTop();
         RefreshLyricsLanguage();
     }

@@ -166,6 +166,7 @@ public sealed partial class MainWindow : Window
         }
         floatingOverlay?.ApplyLanguage(settings.EnglishLanguage);
         RefreshLyricsLanguage();
+        RefreshAppearancePreview();
         RefreshPreviewCards();
     }
 
