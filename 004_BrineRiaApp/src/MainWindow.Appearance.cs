@@ -64,13 +64,13 @@ public sealed partial class MainWindow
         capsule.Children.Add(SyncedToggle(Toggle("显示背景胶囊", "Show the background capsule", settings.BackgroundCapsuleEnabled, value =>
         {
             settings.BackgroundCapsuleEnabled = value;
-            settings.StylePreset = AppearanceStylePreset.Custom;
             // The overlays draw no capsule for the Transparent preset, so turning it on takes SoftGray.
             if (value && settings.CapsulePreset == CapsuleBackgroundPreset.Transparent)
             {
-                settings.CapsulePreset = CapsuleBackgroundPreset.SoftGray;
-                settings.CapsuleBackgroundOpacity = AppSettings.GetCapsulePresetDefaults(CapsuleBackgroundPreset.SoftGray).Opacity;
+                SetCapsulePreset(CapsuleBackgroundPreset.SoftGray);
+                return;
             }
+            settings.StylePreset = AppearanceStylePreset.Custom;
             ApplyColours();
         }), () => settings.BackgroundCapsuleEnabled));
         capsule.Children.Add(Synced(ChoiceRow("胶囊底色", "Capsule colour", new[]
