@@ -327,8 +327,8 @@ public sealed partial class MainWindow
     public void LoadAuditDemoSession(byte[] artworkPng)
     {
         var demo = new Track("稻香 (Vinyl Studio Session)", "周杰伦", "魔杰座", 223);
-        string[] texts = ["对这个世界如果你有太多的抱怨", "跌倒了就不敢继续往前走", "请你打开电视看看", "多少人为生命在努力勇敢的走下去", "我们是不是该知足", "珍惜一切就算没有拥有", "还记得你说家是唯一的城堡", "随着稻香河流继续奔跑"];
-        string[] translations = ["If you have too many complaints about this world", "Afraid to walk on after a fall", "Please turn on the TV and take a look", "How many people bravely strive for life", "Shouldn't we be content", "Cherish everything even if we don't have it", "Remember you said home is the only castle", "Keep running along the fragrant rice river"];
+        string[] texts = ["对这个世界如果你有太多的抱怨", "跌倒了就不敢继续往前走", "请你打开电视看看", "多少人为生命在努力勇敢的走下去", "我们是不是该知足", "珍惜一切就算没有拥有"];
+        string?[] translations = [null, null, "Please turn on the TV and take a look", null, null, null];
         current = new PlaybackSnapshot("audit.demo", demo, true, 0, DateTimeOffset.UtcNow, 1, artworkPng);
         lookedUpTrack = demo;
         lookupFinished = true;
