@@ -115,8 +115,13 @@ public sealed class SmtcService : IDisposable
 
     private async Task<byte[]?> ReadArtworkCachedAsync(string key, Windows.Storage.Streams.IRandomAccessStreamReference? thumbnail)
     {
-        if (artworkCache.TryGetValue(key, out var cached))
-            return cached;
+        // Session events fire together on background threads, so the cache and its queue are
+        // only touched under this lock.
+        lock (artworkCache)
+        {
+            if (artworkCache.TryGetValue(key, out var cached))
+                return cached;
+        }
 
         byte[]? bytes = null;
         if (thumbnail is not null)
@@ -142,16 +147,21 @@ public sealed class SmtcService : IDisposable
         }
 
         // Eviction is first in, first out: cache hits return early and never move a key to the
-        // back. A key is only added after missing from the cache, so the queue holds no
-        // duplicates.
-        if (artworkCache.Count >= MaxArtworkCacheEntries && artworkOrder.Count > 0)
+        // back. A key is only added after missing from the cache, checked again under the lock
+        // in case a refresh running alongside added it meanwhile, so the queue holds no duplicates.
+        lock (artworkCache)
         {
-            var evict = artworkOrder.Dequeue();
-            artworkCache.Remove(evict);
+            if (artworkCache.TryGetValue(key, out var added))
+                return added;
+            if (artworkCache.Count >= MaxArtworkCacheEntries && artworkOrder.Count > 0)
+            {
+                var evict = artworkOrder.Dequeue();
+                artworkCache.Remove(evict);
+            }
+            // Null is cached too, so a missing or failed thumbnail is not read again for the same key.
+            artworkCache[key] = bytes;
+            artworkOrder.Enqueue(key);
         }
-        // Null is cached too, so a missing or failed thumbnail is not read again for the same key.
-        artworkCache[key] = bytes;
-        artworkOrder.Enqueue(key);
         return bytes;
     }
 
@@ -175,5 +185,5 @@ public sealed class SmtcService : IDisposable
     /// <summary>
     /// Bumping the generation makes any in-flight refresh return at its next check.
     /// </summary>
-    public void Dispose() { disposed = true; Interlocked.Increment(ref generation); if (manager is not null) { manager.SessionsChanged -= SessionsChanged; manager.CurrentSessionChanged -= CurrentSessionChanged; } foreach (var s in observed) Unsubscribe(s); observed.Clear(); artworkCache.Clear(); artworkOrder.Clear(); active = null; manager = null; }
+    public void Dispose() { disposed = true; Interlocked.Increment(ref generation); if (manager is not null) { manager.SessionsChanged -= SessionsChanged; manager.CurrentSessionChanged -= CurrentSessionChanged; } foreach (var s in observed) Unsubscribe(s); observed.Clear(); lock (artworkCache) { artworkCache.Clear(); artworkOrder.Clear(); } active = null; manager = null; }
 }

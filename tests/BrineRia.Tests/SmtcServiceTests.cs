@@ -121,4 +121,20 @@ public sealed class SmtcServiceTests : IDisposable
         Assert.Equal("Evening Tide", service.Current!.Track.Title);
         Assert.Equal(2, broken.Opens);
     }
+
+    [Fact]
+    public async Task SessionEventsFiringTogetherKeepTheArtworkCacheWhole()
+    {
+        // Events come from many threads at once here, so the plain changes list is left out.
+        service.Changed -= changes.Add;
+        var errors = new List<string>();
+        service.Error += e => { lock (errors) errors.Add(e); };
+        var players = Enumerable.Range(0, 8).Select(i => Player("Spotify.exe", $"Tide {i}", Status.Paused, new InMemoryStreamReference([(byte)i]))).ToArray();
+        await service.StartAsync();
+        Parallel.For(0, 50000, i => players[i % 8].SetPlayback(i / 8 % 2 == 0 ? Status.Playing : Status.Paused));
+        Assert.Empty(errors);
+        foreach (var p in players) p.SetPlayback(Status.Paused);
+        players[5].SetPlayback(Status.Playing);
+        Assert.Equal([5], service.Current!.ArtworkBytes);
+    }
 }
