@@ -291,6 +291,8 @@ public static class AuditSnapshotRunner
         // it becomes the Border's child. Without this, setting Child throws.
         var lyricVisual = (UIElement)lyricWin.Content!;
         lyricWin.Content = null;
+        // Closing the emptied window takes it out of the application's window list.
+        lyricWin.Close();
         var lyricHost = new Border
         {
             Width = slot.Width,
@@ -389,10 +391,11 @@ public static class AuditSnapshotRunner
         var topIsland = new FloatingLyricsWindow();
         topIsland.ConfigureMode(LyricsDisplayMode.TopIsland, topIslandSettings);
         topIsland.UpdateLyric("请你打开电视看看", null, 0.58, false, "多少人为生命在努力勇敢的走下去");
-        // Detached from its never-shown window for the same single-parent reason as the taskbar
-        // lyric visual.
+        // Detached from its never-shown window, which is then closed, as the taskbar lyric visual
+        // is.
         var topIslandContent = (UIElement)topIsland.Content!;
         topIsland.Content = null;
+        topIsland.Close();
         grid.Children.Add(new Border
         {
             Width = 540,
@@ -429,6 +432,7 @@ public static class AuditSnapshotRunner
             "我们是不是该知足 珍惜一切就算没有拥有");
         var floatingFullContent = (UIElement)floatingFull.Content!;
         floatingFull.Content = null;
+        floatingFull.Close();
         grid.Children.Add(new Border
         {
             Width = 700,
@@ -455,6 +459,7 @@ public static class AuditSnapshotRunner
         floatingVertical.UpdateLyric("请你打开电视看看", null, 0.62, false, "多少人为生命努力走下去");
         var floatingVerticalContent = (UIElement)floatingVertical.Content!;
         floatingVertical.Content = null;
+        floatingVertical.Close();
         grid.Children.Add(new Border
         {
             Width = 220,
@@ -479,6 +484,7 @@ public static class AuditSnapshotRunner
         floatingFrosted.UpdateLyric("磨砂奶白 · 柔和百搭浅色桌面", null, 0.7, false, "贴近屏幕顶部时工具栏自动下翻");
         var floatingFrostedContent = (UIElement)floatingFrosted.Content!;
         floatingFrosted.Content = null;
+        floatingFrosted.Close();
         grid.Children.Add(new Border
         {
             Width = 620,

@@ -184,7 +184,7 @@ public static class ShareCardRenderer
         {
             return null;
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or FileFormatException)
         {
             return null;
         }

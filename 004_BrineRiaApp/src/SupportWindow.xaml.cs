@@ -178,12 +178,13 @@ public partial class SupportWindow : Window
             // check above.
             await Dispatcher.InvokeAsync(() => { if (IsLoaded) { RenderSupporters(list); } });
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (windowCts.IsCancellationRequested)
         {
         }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidOperationException or TaskCanceledException)
         {
-            // HTTP or JSON failures show the same thank-you text as an empty list, not an error.
+            // HTTP or JSON failures, and a request that timed out (TaskCanceledException while the
+            // window is open), show the same thank-you text as an empty list, not an error.
             if (!windowCts.IsCancellationRequested)
             {
                 await Dispatcher.InvokeAsync(() => { if (IsLoaded) { RenderSupporters(Array.Empty<(string, string?)>()); } });

@@ -114,8 +114,10 @@ public partial class VinylDeckControl : UserControl
             AlbumArtDisc.Visibility = Visibility.Collapsed;
             DefaultCenterLabel.Visibility = Visibility.Visible;
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or FileFormatException)
         {
+            // A known format whose bytes are cut or damaged throws FileFormatException, which is
+            // not an IOException.
             AlbumArtDisc.Visibility = Visibility.Collapsed;
             DefaultCenterLabel.Visibility = Visibility.Visible;
         }

@@ -1142,8 +1142,9 @@ public partial class FloatingLyricsWindow : Window
         int deltaXPx = cursorPx.X - dragStartCursorPx.X;
         int deltaYPx = cursorPx.Y - dragStartCursorPx.Y;
         // Deltas are whole pixels, so this skips ticks with no movement at all. The window is left
-        // untouched until the first pixel of motion.
-        if (Math.Abs(deltaXPx) < 1 && Math.Abs(deltaYPx) < 1)
+        // untouched until the first pixel of motion; after that, coming back to the start pixel
+        // moves it back too.
+        if (!dragMoved && Math.Abs(deltaXPx) < 1 && Math.Abs(deltaYPx) < 1)
         {
             return;
         }
