@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Runtime.InteropServices;
 
 namespace BrineRia.Core;
 
@@ -16,7 +15,7 @@ public static class LyricsSelection
     /// </summary>
     public static bool IsInstrumentalNotice(string value)
     {
-        var collapsed = new System.Text.StringBuilder(value.Length);
+        var collapsed = new StringBuilder(value.Length);
         foreach (var rune in value.ToLowerInvariant().EnumerateRunes())
             if (Rune.IsLetterOrDigit(rune)) collapsed.Append(rune.ToString());
         return InstrumentalNotices.Contains(collapsed.ToString());

@@ -352,12 +352,12 @@ public static class TrackMatcher
         if (Key(album) == Key(track.Album)) return true;
         // A bilingual album title matches its Chinese-only form when the CJK
         // part and the versions agree.
-        string LatinPart(string s) => new(Key(s).Where(c => c is >= (char)0x3400 and <= (char)0x9fff).ToArray());
+        string CjkPart(string s) => new(Key(s).Where(c => c is >= (char)0x3400 and <= (char)0x9fff).ToArray());
         // Keeps only characters in U+3400–U+9FFF.
-        var albumLatin = LatinPart(album);
-        var trackLatin = LatinPart(track.Album);
+        var albumCjk = CjkPart(album);
+        var trackCjk = CjkPart(track.Album);
         // Needs at least two such characters, and ASCII letters on exactly one side.
-        if (albumLatin.Length >= 2 && albumLatin == trackLatin &&
+        if (albumCjk.Length >= 2 && albumCjk == trackCjk &&
                 Key(album).Any(char.IsAsciiLetter) != Key(track.Album).Any(char.IsAsciiLetter) &&
                 ParseTitle(album).Versions.SetEquals(ParseTitle(track.Album).Versions))
             return true;
@@ -369,7 +369,7 @@ public static class TrackMatcher
 
     public static string SearchQuery(Track t)
     {
-        var bilingual = StripSoundtrackBilling(Regex.Replace(t.Title, @"[\(\[（][^\)\]）]*(?:feat\.?|ft\.?|featuring|with)\s+[^\)\]）]*[\)\]）]", "", RegexOptions.IgnoreCase));
+        var title = StripSoundtrackBilling(Regex.Replace(t.Title, @"[\(\[（][^\)\]）]*(?:feat\.?|ft\.?|featuring|with)\s+[^\)\]）]*[\)\]）]", "", RegexOptions.IgnoreCase));
         // '&' separates artists only in credits that contain Chinese characters.
         var separator = Regex.IsMatch(t.Artist, @"[\u4e00-\u9fff]") ? @"[,;&/×、]" : @"[,;/×、]";
         // "JC" is kept verbatim. Other names use the alias or their simplified text, and repeats
@@ -379,6 +379,6 @@ public static class TrackMatcher
             .Where(a => a.Length > 0)
             .Select(a => a.Equals("JC", StringComparison.OrdinalIgnoreCase) ? "JC" : Aliases.GetValueOrDefault(Normalize(a), Simplified(a)))
             .Distinct(StringComparer.Ordinal).ToArray();
-        return $"{Simplified(bilingual)} {string.Join(' ', artists)}".Trim();
+        return $"{Simplified(title)} {string.Join(' ', artists)}".Trim();
     }
 }

@@ -154,10 +154,7 @@ public sealed class SmtcService : IDisposable
             if (artworkCache.TryGetValue(key, out var added))
                 return added;
             if (artworkCache.Count >= MaxArtworkCacheEntries && artworkOrder.Count > 0)
-            {
-                var evict = artworkOrder.Dequeue();
-                artworkCache.Remove(evict);
-            }
+                artworkCache.Remove(artworkOrder.Dequeue());
             // Null is cached too, so a missing or failed thumbnail is not read again for the same key.
             artworkCache[key] = bytes;
             artworkOrder.Enqueue(key);

@@ -125,13 +125,13 @@ public sealed class LyricsEngine
             // no native id or ISRC.
             if (decision.Reason == "instrumental_recording" && netEaseDone
                 && candidates.Any(c => c.Provider == "NetEase"
-                    && c.Evidence == LyricsEvidence.NativeInstrumentalMarker)
+                    && c.Evidence == LyricsEvidence.Instrumental)
                 && string.IsNullOrEmpty(track.NativeId)
                 && string.IsNullOrEmpty(track.Isrc)) break;
             // Two unrejected direct candidates from different providers and
             // platforms whose timelines agree form a consensus.
             var validDirect = candidates
-                .Where(c => c.Provider != "LRCMux" && c.Evidence == LyricsEvidence.TimelineAgreement
+                .Where(c => c.Provider != "LRCMux" && c.Evidence == LyricsEvidence.External
                     && LyricsSelection.Rejection(c, track) is null).ToArray();
             // Needs a pair that differs in both provider and platform and whose timelines agree.
             bool directConsensus = validDirect.Length >= 2 && validDirect.Any(a => validDirect.Any(b =>

@@ -39,12 +39,11 @@ public sealed class SodaSource(HttpClient client) : HttpLyricsSource(client)
 
     static string Endpoint(string path, params (string, string)[] query)
     {
-        var url = Base + path;
         List<(string, string)> values = [("aid", "386088"), ("app_name", "luna_pc"),
             ("device_id", Device), ("install_id", Install), ("did", Device), ("iid", Install),
             ("device_platform", "PC"), ("device_type", "pc"), ("version_code", "2.1.0"), ("version_name", "2.1.0")];
         values.AddRange(query);
-        return Url(url, [.. values]);
+        return Url(Base + path, [.. values]);
     }
 
     async Task<JsonNode?> LoadAsync(string endpoint, CancellationToken ct, HttpContent? content = null)

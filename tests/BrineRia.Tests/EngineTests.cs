@@ -114,6 +114,6 @@ public class EngineTests
         var result = await engine.FindAsync(new Track("Quiet Room", "Still Water", "Rooms", 150), CancellationToken.None);
         Assert.Equal("instrumental_recording", result.Decision.Reason);
         var netEase = result.Sources.Single(s => s.Provider == "NetEase").Candidate!;
-        Assert.Equal(LyricsEvidence.NativeInstrumentalMarker, netEase.Evidence);
+        Assert.Equal(LyricsEvidence.Instrumental, netEase.Evidence);
     }
 }
