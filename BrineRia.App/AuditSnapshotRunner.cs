@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using BrineRia.App;
 using BrineRia.App.Overlays;
 using BrineRia.App.Themes;
 

@@ -137,7 +137,7 @@ public static class QrCodeRenderer
 
     private static byte[] BuildDataCodewords(byte[] payload)
     {
-        var bits = new List<int>(44 * 8);
+        var bits = new List<int>(DataCodewords * 8);
         AppendBits(bits, 0b0100, 4);  // Byte mode indicator
         // An 8-bit count field is enough because the payload is capped at 42 bytes.
         AppendBits(bits, payload.Length, 8);
@@ -146,7 +146,7 @@ public static class QrCodeRenderer
             AppendBits(bits, b, 8);
         }
 
-        var dataBitCapacity = 352; // 44 * 8
+        var dataBitCapacity = DataCodewords * 8;
         // The terminator is shortened only when fewer than 4 bits remain. A 42-byte payload uses 4
         // + 8 + 336 = 348 bits, so it gets exactly 4 terminator bits and no padding. A 10-byte
         // payload reaches 96 bits with its terminator and then gets 32 pad bytes.

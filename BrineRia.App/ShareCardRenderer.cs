@@ -22,7 +22,7 @@ public static class ShareCardRenderer
             var (bg, ink, quiet, accent, line) = Colors(theme);
             dc.DrawRectangle(bg, null, new Rect(0, 0, 1200, 800));
             // The glow and the placeholder tile reuse the accent's RGB with their own alpha.
-            var accentColor = accent as SolidColorBrush is { } accentBrush ? accentBrush.Color : Color.FromRgb(255, 138, 54);
+            var accentColor = accent is SolidColorBrush accentBrush ? accentBrush.Color : Color.FromRgb(255, 138, 54);
             dc.DrawEllipse(new RadialGradientBrush(Color.FromArgb(26, accentColor.R, accentColor.G, accentColor.B), Color.FromArgb(0, accentColor.R, accentColor.G, accentColor.B)), null, new Point(130, 120), 240, 180);
             var art = new Rect(76, 68, 112, 112);
             var artClip = new RectangleGeometry(art, 20, 20);
@@ -55,9 +55,9 @@ public static class ShareCardRenderer
             // line then starts at 592, above the divider at 704.
             var visibleLines = lines.Take(6).ToArray();
             var gap = visibleLines.Length <= 4 ? 76.0 : 68.0;
-            foreach (var line0 in visibleLines)
+            foreach (var lyric in visibleLines)
             {
-                dc.DrawText(Text(line0, 33, ink, FontWeights.SemiBold, 1048), new Point(76, y));
+                dc.DrawText(Text(lyric, 33, ink, FontWeights.SemiBold, 1048), new Point(76, y));
                 y += gap;
             }
 

@@ -24,19 +24,18 @@ public partial class SupportWindow : Window
     public const string SupportersUrl = "https://raw.githubusercontent.com/example-dev/BrineRia/main/docs/support/supporters.json";
 
     private readonly bool english;
-    private readonly HttpClient httpClient;
+    private readonly HttpClient? httpClient;
     private readonly CancellationTokenSource windowCts = new();
     private readonly Dictionary<Button, CancellationTokenSource> copyResetTimers = new();
     private CancellationTokenSource? toastCts;
 
     /// <summary>
-    /// httpClient may hold null despite its declared type; LoadSupportersAsync then creates its own
-    /// client with an 8-second timeout.
+    /// Without a client, LoadSupportersAsync creates its own with an 8-second timeout.
     /// </summary>
     public SupportWindow(bool isEnglish, HttpClient? client = null, bool skipNetwork = false)
     {
         english = isEnglish;
-        httpClient = client!;
+        httpClient = client;
         InitializeComponent();
         SourceInitialized += (_, _) => BrineRia.App.Themes.ThemeManager.ApplyWindowChrome(this, BrineRia.App.Themes.ThemeManager.IsDarkActive);
         // Cancels the supporter load, the toast timer and every pending button reset, so no
@@ -83,7 +82,7 @@ public partial class SupportWindow : Window
 
         QqGroupBadge.Text = english ? "QQ User Group" : "QQ 用户交流群";
         QqGroupHint.Text = english ? "Feedback · Updates · Chat" : "交流反馈 · 抢先体验";
-        QqGroupIdLabel.Text = english ? "Group 100000000" : "群号 100000000";
+        QqGroupIdLabel.Text = english ? $"Group {QqGroupId}" : $"群号 {QqGroupId}";
         CopyQqGroupBtn.Content = english ? "Copy Group ID" : "复制群号";
 
         EvmQrImage.Tag = english ? "Supports EVM networks · USDT" : "支持 EVM 网络 USDT";
@@ -162,8 +161,8 @@ public partial class SupportWindow : Window
                     }
                     else if (item.ValueKind == JsonValueKind.Object)
                     {
-                        var name = item.TryGetProperty("name", out var nEl) && nEl.ValueKind == JsonValueKind.String ? nEl.GetString() : null;
-                        var note = item.TryGetProperty("note", out var n2El) && n2El.ValueKind == JsonValueKind.String ? n2El.GetString() : null;
+                        var name = item.TryGetProperty("name", out var nameElement) && nameElement.ValueKind == JsonValueKind.String ? nameElement.GetString() : null;
+                        var note = item.TryGetProperty("note", out var noteElement) && noteElement.ValueKind == JsonValueKind.String ? noteElement.GetString() : null;
                         if (!string.IsNullOrWhiteSpace(name))
                         {
                             list.Add((name.Trim(), note?.Trim()));
@@ -236,7 +235,7 @@ public partial class SupportWindow : Window
         if (TryCopyClipboard(QqGroupId))
         {
             FlashButtonFeedback(CopyQqGroupBtn, english ? "Copied ✓" : "已复制 ✓", english ? "Copy Group ID" : "复制群号");
-            ShowToast(english ? "Copied QQ Group ID 100000000" : "已复制 QQ 群号 100000000");
+            ShowToast(english ? $"Copied QQ Group ID {QqGroupId}" : $"已复制 QQ 群号 {QqGroupId}");
         }
         else
         {

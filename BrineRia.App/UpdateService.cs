@@ -248,8 +248,8 @@ public sealed class UpdateService
             ? (bodyProp.GetString() ?? "")
             : "";
 
-        var htmlUrl = root.TryGetProperty("html_url", out var hurlProp) && hurlProp.ValueKind == JsonValueKind.String
-            ? (hurlProp.GetString() ?? "")
+        var htmlUrl = root.TryGetProperty("html_url", out var htmlUrlProp) && htmlUrlProp.ValueKind == JsonValueKind.String
+            ? (htmlUrlProp.GetString() ?? "")
             : "";
 
         string? downloadUrl = null;
@@ -263,13 +263,12 @@ public sealed class UpdateService
             {
                 if (asset.ValueKind != JsonValueKind.Object) continue;
 
-                var assetName = asset.TryGetProperty("name", out var anProp) && anProp.ValueKind == JsonValueKind.String
-                    ? (anProp.GetString() ?? "")
-                    : ""
-                ;
-                var urlStr = asset.TryGetProperty("browser_download_url", out var udProp) &&
-                             udProp.ValueKind == JsonValueKind.String
-                    ? udProp.GetString()
+                var assetName = asset.TryGetProperty("name", out var assetNameProp) && assetNameProp.ValueKind == JsonValueKind.String
+                    ? (assetNameProp.GetString() ?? "")
+                    : "";
+                var urlStr = asset.TryGetProperty("browser_download_url", out var downloadUrlProp) &&
+                             downloadUrlProp.ValueKind == JsonValueKind.String
+                    ? downloadUrlProp.GetString()
                     : null;
                 // Assets without a download URL are ignored whatever their name.
                 if (string.IsNullOrWhiteSpace(urlStr)) continue;

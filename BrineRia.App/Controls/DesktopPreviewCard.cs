@@ -203,8 +203,8 @@ public sealed class DesktopPreviewCard : Border
                 : Color.FromArgb(24, 0, 0, 0)),
             BorderThickness = new Thickness(0.7)
         };
-        var wc = new StackPanel { Margin = new Thickness(9, 10, 9, 6) };
-        wc.Children.Add(new Border
+        var windowContent = new StackPanel { Margin = new Thickness(9, 10, 9, 6) };
+        windowContent.Children.Add(new Border
         {
             Height = 4,
             Width = 54,
@@ -214,7 +214,7 @@ public sealed class DesktopPreviewCard : Border
                 ? Color.FromArgb(46, 255, 255, 255)
                 : Color.FromArgb(30, 0, 0, 0))
         });
-        wc.Children.Add(new Border
+        windowContent.Children.Add(new Border
         {
             Height = 3,
             Width = 92,
@@ -225,7 +225,7 @@ public sealed class DesktopPreviewCard : Border
                 ? Color.FromArgb(26, 255, 255, 255)
                 : Color.FromArgb(18, 0, 0, 0))
         });
-        wc.Children.Add(new Border
+        windowContent.Children.Add(new Border
         {
             Height = 3,
             Width = 76,
@@ -236,7 +236,7 @@ public sealed class DesktopPreviewCard : Border
                 ? Color.FromArgb(22, 255, 255, 255)
                 : Color.FromArgb(16, 0, 0, 0))
         });
-        window.Child = wc;
+        window.Child = windowContent;
         // The window spans x 42–174, centred on 108, and y 22–84, which stays above the taskbar.
         Canvas.SetLeft(window, 42);
         Canvas.SetTop(window, 22);
@@ -371,7 +371,7 @@ public sealed class DesktopPreviewCard : Border
                 Y1 = 8,
                 X2 = 216 / 2,
                 Y2 = 90,
-                Stroke = new SolidColorBrush(Color.FromArgb((byte)135, accentColor.R, accentColor.G, accentColor.B)),
+                Stroke = new SolidColorBrush(Color.FromArgb(135, accentColor.R, accentColor.G, accentColor.B)),
                 StrokeThickness = 0.8,
                 StrokeDashArray = new DoubleCollection { 2.5, 2.5 }
             });

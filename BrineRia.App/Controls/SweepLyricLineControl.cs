@@ -71,7 +71,7 @@ public sealed class SweepLyricLineControl : Border
         // The clip width is the host width times progress. For example, 300 px at 0.4 shows the
         // first 120 px in accent.
         sweepPrimary.Clip = sweepClip;
-    	    sweepPrimary.Visibility = Visibility.Collapsed;
+        sweepPrimary.Visibility = Visibility.Collapsed;
         sweepHost.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         sweepHost.Children.Add(basePrimary);
         sweepHost.Children.Add(sweepPrimary);

@@ -50,7 +50,7 @@ public partial class FloatingLyricsWindow : Window
         "M 2.5,4.5 H 13.5 M 2.5,9.5 H 13.5 M 5.5,13 H 10.5");
 
     private nint handle;
-    private System.Windows.Interop.HwndSource? hwndSource;
+    private HwndSource? hwndSource;
     private AppSettings? activeSettings;
     private LyricsDisplayMode mode = LyricsDisplayMode.FreeFloat;
     private bool locked;
@@ -162,7 +162,7 @@ public partial class FloatingLyricsWindow : Window
 
         // Answering WM_MOUSEACTIVATE with no-activate lets the overlay be clicked and dragged
         // without taking focus from the foreground app.
-        if (msg == 0x21 /*WM_MOUSEACTIVATE*/)
+        if (msg == WindowClickThroughHelper.WmMouseActivate)
         {
             handled = true;
             return WindowClickThroughHelper.MaNoActivate;
@@ -376,12 +376,11 @@ public partial class FloatingLyricsWindow : Window
             capsuleHeight);
         // The halo reuses the 10 DIP snap threshold. Example: a 300 by 60 capsule at (100, 500)
         // yields a halo of 320 by 80 at (90, 490).
-        double ghostPad = MagneticSnapThresholdDip;
         Rect haloRectDip = new(
-            capsuleRectDip.Left - ghostPad,
-            capsuleRectDip.Top - ghostPad,
-            capsuleRectDip.Width + ghostPad * 2,
-            capsuleRectDip.Height + ghostPad * 2);
+            capsuleRectDip.Left - MagneticSnapThresholdDip,
+            capsuleRectDip.Top - MagneticSnapThresholdDip,
+            capsuleRectDip.Width + MagneticSnapThresholdDip * 2,
+            capsuleRectDip.Height + MagneticSnapThresholdDip * 2);
 
         if (mode == LyricsDisplayMode.FreeFloat)
         {
@@ -469,7 +468,7 @@ public partial class FloatingLyricsWindow : Window
         activeSettings = settings;
         verticalLayout = mode == LyricsDisplayMode.FreeFloat && settings.FloatingVerticalLayout;
         doubleLineMode = settings.FloatingDoubleLine;
-        Brush accentBrush = Themes.ThemeManager.CreateLyricAccentBrush(settings);
+        Brush accentBrush = ThemeManager.CreateLyricAccentBrush(settings);
         SweepLyricText.Foreground = accentBrush;
         VerticalSweepText.Foreground = accentBrush;
 
@@ -599,10 +598,10 @@ public partial class FloatingLyricsWindow : Window
             VerticalBaseText.Text = display;
             VerticalSweepText.Text = display;
             VerticalOutlineText.Text = display;
-            double lg = VerticalBaseText.FontSize * 1.15;
-            VerticalBaseText.LineHeight = lg;
-            VerticalSweepText.LineHeight = lg;
-            VerticalOutlineText.LineHeight = lg;
+            double lineHeight = VerticalBaseText.FontSize * 1.15;
+            VerticalBaseText.LineHeight = lineHeight;
+            VerticalSweepText.LineHeight = lineHeight;
+            VerticalOutlineText.LineHeight = lineHeight;
 
             // The translation wins when bilingual display is on and one exists. Otherwise the next
             // line is shown.
@@ -872,14 +871,7 @@ public partial class FloatingLyricsWindow : Window
             };
         }
 
-        NativeWindowRect r = monitor.WorkArea;
-        return new NativeWindowRect
-        {
-            Left = r.Left,
-            Top = r.Top,
-            Right = r.Right,
-            Bottom = r.Bottom
-        };
+        return monitor.WorkArea;
     }
 
     /// <summary>
@@ -1160,9 +1152,8 @@ public partial class FloatingLyricsWindow : Window
 
         // The work area comes from the monitor under the cursor, so a drag can cross onto another
         // display. The configured screen is used only when no monitor is found at that point.
-        NativeWindowRect workAreaPx = Win32DesktopInterop.GetMonitorAtPoint(cursorPx.X, cursorPx.Y)?.WorkArea is { } monitorWorkArea
-            ? new NativeWindowRect { Left = monitorWorkArea.Left, Top = monitorWorkArea.Top, Right = monitorWorkArea.Right, Bottom = monitorWorkArea.Bottom }
-            : ResolveScreenWorkAreaPixels(activeSettings?.DisplayScreen ?? "Primary");
+        NativeWindowRect workAreaPx = Win32DesktopInterop.GetMonitorAtPoint(cursorPx.X, cursorPx.Y)?.WorkArea
+            ?? ResolveScreenWorkAreaPixels(activeSettings?.DisplayScreen ?? "Primary");
 
         double dpi = Math.Max(1.0, VisualTreeHelper.GetDpi(this).DpiScaleX);
         // Example: 10 DIP at scale 1.5 gives a 15 px snap threshold.
@@ -1281,13 +1272,12 @@ public partial class FloatingLyricsWindow : Window
                 ToolTip = en ? swatch.EnName : swatch.ZhName,
                 Tag = !gradientMode && activeSettings is not null && string.Equals(activeSettings.AccentHex, swatch.Hex, StringComparison.OrdinalIgnoreCase) ? "Selected" : null
             };
-            string hex = swatch.Hex;
             dot.Click += (_, _) =>
             {
                 InteractionMotion.Rebound(dot, 0.94);
                 InteractionSoundEngine.Play(InteractionSoundCue.Tick);
                 // A null second colour marks a solid pick. Gradient dots pass both ends.
-                QuickColorSelected?.Invoke(hex, null);
+                QuickColorSelected?.Invoke(swatch.Hex, null);
                 BuildQuickColorDots();
             };
             QuickColorDotsHost.Children.Add(dot);
@@ -1313,13 +1303,11 @@ public partial class FloatingLyricsWindow : Window
                 ToolTip = en ? pair.EnName : pair.ZhName,
                 Tag = gradientMode && activeSettings is not null && string.Equals(activeSettings.AccentHex, pair.Start, StringComparison.OrdinalIgnoreCase) && string.Equals(activeSettings.GradientEndHex, pair.End, StringComparison.OrdinalIgnoreCase) ? "Selected" : null
             };
-            string s = pair.Start;
-            string t = pair.End;
             dot.Click += (_, _) =>
             {
                 InteractionMotion.Rebound(dot, 0.94);
                 InteractionSoundEngine.Play(InteractionSoundCue.Tick);
-                QuickColorSelected?.Invoke(s, t);
+                QuickColorSelected?.Invoke(pair.Start, pair.End);
                 BuildQuickColorDots();
             };
             QuickColorDotsHost.Children.Add(dot);

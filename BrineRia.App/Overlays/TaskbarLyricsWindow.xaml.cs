@@ -102,7 +102,7 @@ public partial class TaskbarLyricsWindow : Window
         }
 
         // Unlocked interactive mode: clicking the TAP target must not activate the window.
-        if (msg == WindowClickThroughHelper.WmMouseactivate)
+        if (msg == WindowClickThroughHelper.WmMouseActivate)
         {
             handled = true;
             return WindowClickThroughHelper.MaNoActivate;
