@@ -144,10 +144,10 @@ public partial class SupportWindow : Window
             var root = doc.RootElement;
             // Accepts either a bare array or an object with a "supporters" array. Any other shape
             // yields default (Undefined) and an empty list.
-            var arr = root.ValueKind == JsonValueKind.Array ? root : root.ValueKind == JsonValueKind.Object && root.TryGetProperty("supporters", out var s) && s.ValueKind == JsonValueKind.Array ? s : default;
-            if (arr.ValueKind == JsonValueKind.Array)
+            var entries = root.ValueKind == JsonValueKind.Array ? root : root.ValueKind == JsonValueKind.Object && root.TryGetProperty("supporters", out var supporters) && supporters.ValueKind == JsonValueKind.Array ? supporters : default;
+            if (entries.ValueKind == JsonValueKind.Array)
             {
-                foreach (var item in arr.EnumerateArray())
+                foreach (var item in entries.EnumerateArray())
                 {
                     // Entries can be plain strings or objects with "name" and "note". Blank names
                     // are skipped, and other kinds are ignored.
