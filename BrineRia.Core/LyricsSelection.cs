@@ -509,11 +509,11 @@ public static class LyricsSelection
         // are dropped.
         if (IsExplicitLive(track.Title) && track.IsMusicVideo)
             if (normalized.Where(c => c.Provider == "LRCMux" && c.Duration > 0 && track.Duration - c.Duration is >= 8 and <= 22)
-                    .Select(c => (double?)c.Duration).FirstOrDefault() is { } resolver)
+                    .Select(c => (double?)c.Duration).FirstOrDefault() is { } editionDuration)
                 ranked.RemoveAll(c =>
                 {
                     if (Tier(c, track) <= 2 || c.Provider == "LRCMux"
-                        || c.Duration <= 0 || Math.Abs(track.Duration - c.Duration) > 5 || Math.Abs(c.Duration - resolver) <= 8) return false;
+                        || c.Duration <= 0 || Math.Abs(track.Duration - c.Duration) > 5 || Math.Abs(c.Duration - editionDuration) <= 8) return false;
                     rejected[c.Provider] = "live_edition_duration_outlier";
                     return true;
                 });
@@ -599,15 +599,15 @@ public static class LyricsSelection
             if (tier < 4) { scored.Add((c, tier)); continue; }
             var noContradiction = !unverified.Any(b => Disagreement(c, b) == "timeline_conflict");
             var anchors = Anchors(c);
-            var differentTitle = metadataReady.Any(o => o.Provider != c.Provider && o.Provider != "LRCMux" && Disagreement(c, o) == "timeline_conflict");
+            var timelineConflict = metadataReady.Any(o => o.Provider != c.Provider && o.Provider != "LRCMux" && Disagreement(c, o) == "timeline_conflict");
             var corroborated = metadataReady.Any(o => o.Provider != c.Provider && o.Platform != c.Platform && TimelinesAgree(c, o)
                 && (c.Provider != "LRCMux" || o.Provider != "LRCMux"));
             var completeBody = trackHasNoAlbum && (track.IsMusicVideo || track.Platform != "unknown")
-                && unverified.Length == 0 && c.Provider != "LRCMux" && c.MatcherScore >= 85 && anchors.Count >= 5 && !differentTitle;
+                && unverified.Length == 0 && c.Provider != "LRCMux" && c.MatcherScore >= 85 && anchors.Count >= 5 && !timelineConflict;
             var completeEdition = unverified.Length == 0 && c.Provider != "LRCMux" && c.MatcherScore >= 96
-                && HasFullVocalSpan(c, track) && !differentTitle;
+                && HasFullVocalSpan(c, track) && !timelineConflict;
             if (noContradiction && (corroborated || completeBody || completeEdition || (c.Provider == "LRCMux" && resolverHasCorroboration(c)))) scored.Add((c, 3));
-            else rejected[c.Provider] = differentTitle ? "timeline_conflict" : "identity_ambiguous";
+            else rejected[c.Provider] = timelineConflict ? "timeline_conflict" : "identity_ambiguous";
         }
         if (scored.Count == 0) return new SelectionDecision(null, "no_verified_candidate", rejected);
         var bestTier = scored.Min(x => x.Tier);
@@ -637,14 +637,14 @@ public static class LyricsSelection
                 }
             if (hasConflict)
             {
-                var strongDifferentTitles = scored.Where(x => Tier(x.Candidate, track) == 3 && x.Candidate.Provider != "LRCMux").ToList();
-                var differentTitlesConflict = strongDifferentTitles.Any(a => strongDifferentTitles.Any(b => a.Candidate.Provider != b.Candidate.Provider && TimelinesConflict(a.Candidate, b.Candidate)));
+                var tierThree = scored.Where(x => Tier(x.Candidate, track) == 3 && x.Candidate.Provider != "LRCMux").ToList();
+                var tierThreeConflict = tierThree.Any(a => tierThree.Any(b => a.Candidate.Provider != b.Candidate.Provider && TimelinesConflict(a.Candidate, b.Candidate)));
                 // Tier-3 candidates win over tier 4 only if they do not conflict with each other
                 // and one has strong metadata.
-                if (strongDifferentTitles.Count > 0 && !differentTitlesConflict && strongDifferentTitles.Any(x => StrongMetadata(x.Candidate, track)))
+                if (tierThree.Count > 0 && !tierThreeConflict && tierThree.Any(x => StrongMetadata(x.Candidate, track)))
                 {
                     foreach (var item in scored.Where(x => Tier(x.Candidate, track) == 4)) rejected[item.Candidate.Provider] = "lower_confidence_content_conflict";
-                    scored = strongDifferentTitles;
+                    scored = tierThree;
                 }
                 else
                 {
@@ -702,10 +702,10 @@ public static class LyricsSelection
         // A winner with a timing anomaly is swapped for a same-tier peer without one on the same
         // recording timeline. A default tuple has a null Candidate, so no match leaves the winner
         // as it is.
-        if (winner.Document.HasTimingAnomaly && ordered.Skip(1).FirstOrDefault(peer => peer.Tier == top.Tier && !peer.Candidate.Document.HasTimingAnomaly && SameRecordingTimeline(top.Candidate, peer.Candidate)).Candidate is { } overlay)
+        if (winner.Document.HasTimingAnomaly && ordered.Skip(1).FirstOrDefault(peer => peer.Tier == top.Tier && !peer.Candidate.Document.HasTimingAnomaly && SameRecordingTimeline(top.Candidate, peer.Candidate)).Candidate is { } replacement)
         {
             rejected[winner.Provider] = "timeline_order_or_overlap";
-            winner = overlay;
+            winner = replacement;
         }
         return new SelectionDecision(winner, "selected", rejected);
     }

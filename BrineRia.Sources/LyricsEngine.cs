@@ -5,7 +5,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text.Json;
-using System.IO.Compression;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using BrineRia.Core;
